@@ -15,13 +15,14 @@ using System.Threading;
 using System.Timers;
 using System.Web;
 using System.Windows.Forms;
-using CrmTapiNotifier;
 using Microsoft.Win32;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Tooling.Connector;
 using Microsoft.Xrm.Sdk.Query;
 using System.ServiceModel;
 using System.Globalization;
+using WriteSocketMsgEventArgs = TapiIncallSocketConnection.WriteLogEventArgs;
+using OpenDataSetEventArgs = TapiIncallSocketConnection.OpenDatasetEventArgs;
 
 namespace TapiIncallSocketConnection
 {
@@ -334,6 +335,7 @@ namespace TapiIncallSocketConnection
                                 if (LoadCredentials(ref _vaultCredential.UserName, ref _vaultCredential.CredentialBlob)) return GetService();
                             }
                         }
+                        response.Close();
                     }
                     catch (WebException ex)
                     {
@@ -2047,7 +2049,8 @@ namespace TapiIncallSocketConnection
         private void OpenStandardBrowser(string url)
         {
             WriteLog("OpenStandardBrowser - Url:" + url);
-            Process.Start(url);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) Process.Start(url);
+            else Process.Start("xdg-open", url);
         }
         private string GetOpenDataUrl(List<FoundDaten> foundList)
         {

@@ -1,4 +1,5 @@
 using System;
+using FoundDaten = TapiIncallSocketConnection.TapiIncallSocketConnection.FoundDaten;
 namespace TapiIncallSocketConnection
 {
     public class OpenPhonecallEventArgs : EventArgs
