@@ -16,6 +16,7 @@ using System.Globalization;
 using System.Drawing;
 
 using TapiIncallSocketConnection;
+using WriteSocketMsgEventArgs = TapiIncallSocketConnection.WriteLogEventArgs;
 
 // ReSharper disable once CheckNamespace
 namespace CrmTapiNotifier
@@ -321,11 +322,7 @@ namespace CrmTapiNotifier
 
                 WriteLog("TapiInterface-Datensatz oeffnen: " + datasetUrl + Environment.NewLine, Color.Black);
 
-                var startInfo = new ProcessStartInfo(datasetUrl)
-                {
-                    WindowStyle = ProcessWindowStyle.Normal
-                };
-                Process.Start(startInfo);
+                _connectionObj.OpenDataset(datasetUrl);
             }
         }
 
@@ -773,6 +770,11 @@ namespace CrmTapiNotifier
 
 		public void SetRedIcon(string msg)
 		{
+			if (InvokeRequired)
+			{
+				Invoke(new SetShowCallback(SetRedIcon), new object[] { msg });
+				return;
+			}
 			try
 			{
 				_notifyIcon.Icon = (Icon)_resource.GetObject("Disconnected");
@@ -793,6 +795,11 @@ namespace CrmTapiNotifier
 
 		public void SetYellowIcon(string msg)
 		{
+			if (InvokeRequired)
+			{
+				Invoke(new SetShowCallback(SetYellowIcon), new object[] { msg });
+				return;
+			}
 			try
 			{
 				_notifyIcon.Icon = (Icon)_resource.GetObject("Error");
@@ -813,6 +820,11 @@ namespace CrmTapiNotifier
 
 		public void SetGreenIcon(string msg)
 		{
+			if (InvokeRequired)
+			{
+				Invoke(new SetShowCallback(SetGreenIcon), new object[] { msg });
+				return;
+			}
 			try
 			{
 				_notifyIcon.Icon = (Icon)_resource.GetObject("Connected");

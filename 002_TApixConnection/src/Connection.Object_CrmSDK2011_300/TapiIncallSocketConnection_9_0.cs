@@ -1766,6 +1766,10 @@ namespace TapiIncallSocketConnection
                 var foundStrArr = getFoundStringArray();
                 incallForm = new IncallForm(foundStrArr, content, popupWidth, popupHeight, popupTimeout, calledNumber, callerNumber, false);
                 WriteLog("Init IncallForm", Color.Blue);
+                IncallForm.OpenDataSetEvent -= IncallForm_OpenDataSetEvent;
+                IncallForm.OpenPhonecallEvent -= IncallForm_OpenPhonecallEvent;
+                IncallForm.WriteErrorLogEvent -= IncallForm_WriteErrorLogEvent;
+                IncallForm.WriteLogEvent -= IncallForm_WriteLogEvent;
                 IncallForm.OpenDataSetEvent += IncallForm_OpenDataSetEvent;
                 IncallForm.OpenPhonecallEvent += IncallForm_OpenPhonecallEvent;
                 IncallForm.WriteErrorLogEvent += IncallForm_WriteErrorLogEvent;
