@@ -74,6 +74,21 @@ namespace TapiCrm.Tests
         }
 
         [Fact]
+        public void RememberedSignInIsUsedWithoutAsking()
+        {
+            var answer = StandIns.AnswerSignIn(true, Tuple.Create("tapiuser", "geheim"));
+            _connection.FetchTapiInterface();
+            answer.Join();
+            Assert.Equal("tapiuser", CredentialClass.Load(StandIns.CredentialTarget).UserName);
+
+            // a second connection (Start in the tray menu) signs in with the saved credentials, no dialog
+            var second = new Connection(StandIns.ServerUrl, "tapi", null, "form", "http://localhost:5555", Guid.Empty, "1031");
+            second.FetchTapiInterface();
+            Assert.Equal("Verbindung zum TAPI-Manager aufgebaut - Server: localhost - Port: 4711", second.ConnectSocket());
+            second.SocketDisconnect();
+        }
+
+        [Fact]
         public void FaultFromTapiManagerDisconnects()
         {
             Connect();
@@ -84,15 +99,18 @@ namespace TapiCrm.Tests
         }
 
         [Fact]
-        public void RefusedSignInAsksAgain()
+        public void RefusedSignInDeletesSavedCredentialsAndAsksAgain()
         {
-            var answer = StandIns.AnswerSignIn(false, Tuple.Create("tapiuser", "falsch"), null, null);
+            CredentialClass.Create(StandIns.CredentialTarget, "tapiuser", "falsch");
+            var answer = StandIns.AnswerSignIn(false, null, null);
             _connection.FetchTapiInterface();
             answer.Join();
 
+            Assert.ThrowsAny<Exception>(() => CredentialClass.Load(StandIns.CredentialTarget));
             lock (_log)
             {
                 Assert.Contains(_log, l => l.StartsWith("Fehler: WhoAmI - FaultException"));
+                Assert.Contains(_log, l => l.Contains("Gespeicherte Anmeldeinformationen gelöscht"));
                 Assert.Contains(_log, l => l.Contains("Anmeldung abgebrochen"));
             }
             Assert.Equal("Keine Verbindung zum TAPI-Manager", _connection.ConnectSocket());
