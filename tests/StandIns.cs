@@ -47,6 +47,18 @@ namespace TapiCrm.Tests
             return process;
         }
 
+        /// <summary>Starts the Active Directory stand-in (slapd) on port 3890 once.</summary>
+        public void StartActiveDirectory()
+        {
+            if (_adStarted) return;
+            var start = Process.Start(new ProcessStartInfo("sh", Path.GetFullPath(Path.Combine(Dir, "../../../../stubs/ActiveDirectory/start.sh")) + " 3890") { UseShellExecute = false });
+            start.WaitForExit();
+            Assert.Equal(0, start.ExitCode);
+            _adStarted = true;
+        }
+
+        private bool _adStarted;
+
         public string TapiOutput
         {
             get { lock (_tapiOutput) return _tapiOutput.ToString(); }
@@ -119,6 +131,8 @@ namespace TapiCrm.Tests
                 try { process.Kill(); } catch (Exception) { }
             }
             File.Delete(BrowserLog);
+            var slapdPid = Path.Combine(Path.GetTempPath(), "tapi-ad-3890", "slapd.pid");
+            if (_adStarted && File.Exists(slapdPid)) Process.Start("kill", File.ReadAllText(slapdPid).Trim()).WaitForExit();
         }
     }
 
