@@ -16,6 +16,8 @@ namespace TapiOutlook2016
         }
         
         private static Microsoft.Office.Tools.Outlook.Factory _factory;
+
+        private static TapiOutlook _TapiOutlook;
         
         internal static TapiOutlook TapiOutlook
         {

@@ -10,6 +10,10 @@ namespace TapiOutlook2016
     /// </summary>
     public sealed partial class TapiOutlook
     {
+        internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
+        internal Microsoft.Office.Interop.Outlook.Application Application;
+        private object missing;
+
         private void InternalStartup()
         {
             this.Startup += new System.EventHandler(ThisAddIn_Startup);

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using Ctacc = Microsoft.Office.Interop.Outlook;
 using TapiIncallSocketConnection;
+using WriteSocketMsgEventArgs = TapiIncallSocketConnection.WriteLogEventArgs;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Tools.Outlook;
 using Microsoft.Win32;
@@ -28,7 +29,47 @@ namespace TapiOutlook2016
         private Guid _userId = Guid.Empty;
         private Version _crm_client_version;
         private static string _addInVersion = string.Empty;
+        private static NotifyIcon _notifyIcon;
+        private static ContextMenu _contextMenu;
+        private static Form _formLog;
+        private static ResourceManager _resource;
+        private static ResourceManager _resourceManager;
+        private bool _allowTip;
+        private bool _log;
+        private bool _readRegistrySuccess;
+        private TapiIncallSocketConnection.TapiIncallSocketConnection _connectionObj;
+        public static Uri WebAppUrl { get; set; }
         #endregion properties
+
+        #region Startup
+
+        private void ThisAddIn_Startup(object sender, EventArgs e)
+        {
+            _resource = new ResourceManager("TapiOutlook2016.Properties.Resources", Assembly.GetExecutingAssembly());
+            _resourceManager = new ResourceManager("TapiOutlook2016.Properties.Resources", Assembly.GetExecutingAssembly());
+
+            _contextMenu = new ContextMenu();
+            _contextMenu.Popup += _contextMenu_Popup;
+            _contextMenu.MenuItems.Add(new MenuItem("Verbinden", MenuItemConnectClick));
+            _contextMenu.MenuItems.Add(new MenuItem("Trennen", MenuItemDisconnectClick));
+            _contextMenu.MenuItems.Add(new MenuItem("-"));
+            _contextMenu.MenuItems.Add(new MenuItem("Log", MenuItemLogClick));
+
+            _notifyIcon = new NotifyIcon();
+            _notifyIcon.Icon = (Icon)_resource.GetObject("disconnected");
+            _notifyIcon.Text = "TapiOutlook";
+            _notifyIcon.BalloonTipText = _resourceManager.GetString("TelefonieUeberwachung");
+            _notifyIcon.ContextMenu = _contextMenu;
+            _notifyIcon.MouseClick += _notifyIcon_MouseClick;
+            _notifyIcon.BalloonTipShown += _notifyIcon_BalloonTipShown;
+            _notifyIcon.BalloonTipClosed += _notifyIcon_BalloonTipClosed;
+            _notifyIcon.Visible = true;
+            _allowTip = true;
+
+            ReadRegistryCrmFetch();
+        }
+
+        #endregion Startup
 
         #region NotifyIcon
 
