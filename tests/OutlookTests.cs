@@ -158,10 +158,8 @@ namespace TapiCrm.Tests
         {
             if (_outlook != null)
             {
-                var connection = Connection;
                 _outlook.Invoke(new Action(_outlook.Close));
                 _host.Join(10000);
-                if (connection != null) connection.SocketDisconnect();
             }
             var notifyIcon = (NotifyIcon)Field("_notifyIcon");
             if (notifyIcon != null) notifyIcon.Visible = false;

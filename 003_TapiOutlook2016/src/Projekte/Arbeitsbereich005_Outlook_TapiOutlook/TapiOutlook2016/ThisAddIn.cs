@@ -34,6 +34,7 @@ namespace TapiOutlook2016
         private static Form _formLog;
         private static ResourceManager _resource;
         private static ResourceManager _resourceManager;
+        private static Control _uiControl;
         private bool _allowTip;
         private bool _log;
         private bool _readRegistrySuccess;
@@ -45,6 +46,8 @@ namespace TapiOutlook2016
 
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
+            _uiControl = new Control();
+            _uiControl.CreateControl();
             _resource = new ResourceManager("TapiOutlook2016.Properties.Resources", Assembly.GetExecutingAssembly());
             _resourceManager = new ResourceManager("TapiOutlook2016.Properties.Resources", Assembly.GetExecutingAssembly());
 
@@ -491,6 +494,11 @@ namespace TapiOutlook2016
 
         public static void SetRedIcon(string msg)
         {
+            if (_uiControl != null && _uiControl.InvokeRequired)
+            {
+                _uiControl.Invoke(new Action<string>(SetRedIcon), msg);
+                return;
+            }
             try
             {
                 _notifyIcon.Icon = (Icon)_resource.GetObject("disconnected");
@@ -515,6 +523,11 @@ namespace TapiOutlook2016
 
         public static void SetYellowIcon(string msg)
         {
+            if (_uiControl != null && _uiControl.InvokeRequired)
+            {
+                _uiControl.Invoke(new Action<string>(SetYellowIcon), msg);
+                return;
+            }
             try
             {
                 _notifyIcon.Icon = (Icon)_resource.GetObject("error");
@@ -539,6 +552,11 @@ namespace TapiOutlook2016
 
         public static void SetGreenIcon(string msg)
         {
+            if (_uiControl != null && _uiControl.InvokeRequired)
+            {
+                _uiControl.Invoke(new Action<string>(SetGreenIcon), msg);
+                return;
+            }
             try
             {
                 _notifyIcon.Icon = (Icon)_resource.GetObject("connected");
