@@ -175,6 +175,19 @@ namespace TapiCrm.Tests
         }
 
         [Fact]
+        public void IncallShowsPopupAtConfiguredCorner()
+        {
+            SetRegistry("http://localhost:5555", "tapi");
+            StartNotifier();
+            SignInAndWaitForGreen();
+            _standIns.SendFromTapiManager(_standIns.Sample("incall").Replace("<popupPosition>4</popupPosition>", "<popupPosition>3</popupPosition>"));
+            TapiIncallSocketConnection.IncallForm popup = null;
+            StandIns.WaitFor(() => (popup = Application.OpenForms.OfType<TapiIncallSocketConnection.IncallForm>().FirstOrDefault(f => f.Visible)) != null, "Popup nicht angezeigt");
+            Assert.Equal(new System.Drawing.Point(40, 40), (System.Drawing.Point)popup.Invoke(new Func<object>(() => popup.Location)));
+            popup.Invoke(new Action(popup.Close));
+        }
+
+        [Fact]
         public void WithoutIdentityFoundationNoConnection()
         {
             SetWif(false);
