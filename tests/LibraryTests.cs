@@ -147,9 +147,15 @@ namespace TapiCrm.Tests
             }));
             Assert.Equal(new[] { "Muster GmbH", "Telefonanruf", "Max Muster (Muster GmbH)", "Telefonanruf" }, links.Select(l => l.Text));
 
-            // a click on the account's name opens the account, on the contact's phone-call link a phone call for it
-            popup.Invoke(new Action(() => Click(links[0])));
-            StandIns.WaitFor(() => _standIns.BrowserUrls().Contains(contact.Replace("contact", "account").Replace("0002", "0001")), "Firma nicht geöffnet");
+            // a click on the account's name opens the account (once, also after an earlier popup), on the contact's phone-call link a phone call for it
+            _standIns.SendFromTapiManager(_standIns.Sample("incall"));
+            StandIns.WaitFor(() => Application.OpenForms.OfType<IncallForm>().Any(f => f.Visible && f != popup), "zweites Popup nicht angezeigt");
+            popup = Application.OpenForms.OfType<IncallForm>().First(f => f.Visible && f != popup);
+            popup.Invoke(new Action(() => { links.Clear(); links.AddRange(AllControls(popup).OfType<LinkLabel>()); Click(links[0]); }));
+            var account = contact.Replace("contact", "account").Replace("0002", "0001");
+            StandIns.WaitFor(() => _standIns.BrowserUrls().Contains(account), "Firma nicht geöffnet");
+            System.Threading.Thread.Sleep(500);
+            Assert.Single(_standIns.BrowserUrls(), account);
             popup.Invoke(new Action(() => Click(links[3])));
             StandIns.WaitFor(() => _standIns.BrowserUrls().Any(u => u.Contains("main.aspx?etc=4210") && u.Contains("partyid%253d9b1d7e2a-0c3f-4e5a-8b6c-7d8e9f0a0002")), "Telefonanruf nicht geöffnet");
             popup.Invoke(new Action(popup.Close));
