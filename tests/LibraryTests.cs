@@ -155,7 +155,7 @@ namespace TapiCrm.Tests
             var account = contact.Replace("contact", "account").Replace("0002", "0001");
             StandIns.WaitFor(() => _standIns.BrowserUrls().Contains(account), "Firma nicht geöffnet");
             System.Threading.Thread.Sleep(500);
-            Assert.Single(_standIns.BrowserUrls(), account);
+            lock (_log) Assert.Single(_log, "Datensatz öffnen: " + account);
             popup.Invoke(new Action(() => Click(links[3])));
             StandIns.WaitFor(() => _standIns.BrowserUrls().Any(u => u.Contains("main.aspx?etc=4210") && u.Contains("partyid%253d9b1d7e2a-0c3f-4e5a-8b6c-7d8e9f0a0002")), "Telefonanruf nicht geöffnet");
             popup.Invoke(new Action(popup.Close));
