@@ -63,6 +63,11 @@ namespace TapiCrm.Tests
             return _form.Invoke(new Func<object>(() => field.GetValue(field.IsStatic ? null : _form)));
         }
 
+        private void SetField(string name, object value)
+        {
+            typeof(FormConfig).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, value);
+        }
+
         private object Call(string method)
         {
             return _form.Invoke(new Func<object>(() => typeof(FormConfig).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_form, null)));
@@ -82,8 +87,7 @@ namespace TapiCrm.Tests
         private bool IconIs(string name)
         {
             var resource = (System.Resources.ResourceManager)Field("_resource");
-            var icon = ((NotifyIcon)Field("_notifyIcon")).Icon;
-            return icon != null && icon.ToBitmap().GetPixel(8, 8) == ((System.Drawing.Icon)resource.GetObject(name)).ToBitmap().GetPixel(8, 8);
+            return StandIns.SameIcon(((NotifyIcon)Field("_notifyIcon")).Icon, (System.Drawing.Icon)resource.GetObject(name));
         }
 
         private string Text(string control)
@@ -205,9 +209,9 @@ namespace TapiCrm.Tests
             WaitForConfigurationWindow();
             Func<string, string, string> serverUrl = (server, organisation) =>
             {
-                typeof(FormConfig).GetField("_regServerUrl", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, server);
-                typeof(FormConfig).GetField("_organisation", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, organisation);
-                typeof(FormConfig).GetField("_serverUrl", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, string.Empty);
+                SetField("_regServerUrl", server);
+                SetField("_organisation", organisation);
+                SetField("_serverUrl", string.Empty);
                 Call("SetServerUrl");
                 return (string)Field("_serverUrl");
             };
@@ -228,12 +232,12 @@ namespace TapiCrm.Tests
             {
                 ((TextBox)Field("tb_crmserverurl")).Text = server;
                 ((TextBox)Field("tb_organisation")).Text = organisation;
-                typeof(FormConfig).GetField("_regServerUrl", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, server);
-                typeof(FormConfig).GetField("_organisation", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, organisation);
+                SetField("_regServerUrl", server);
+                SetField("_organisation", organisation);
                 Call("SaveConfig");
             }));
-            typeof(FormConfig).GetField("_adServerUrl", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, "http://ad:5555");
-            typeof(FormConfig).GetField("_adOrganisation", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, "adorg");
+            SetField("_adServerUrl", "http://ad:5555");
+            SetField("_adOrganisation", "adorg");
 
             save("http://crm:5555", "tapi");
             Assert.Equal("http://crm:5555", Registry.GetValue(@"HKEY_CURRENT_USER\" + ConfigKey, "CrmServer", null));

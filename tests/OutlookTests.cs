@@ -65,9 +65,8 @@ namespace TapiCrm.Tests
 
         private bool IconIs(string name)
         {
-            var icon = ((NotifyIcon)Field("_notifyIcon")).Icon;
             var expected = (System.Drawing.Icon)((System.Resources.ResourceManager)Field("_resource")).GetObject(name);
-            return icon != null && icon.ToBitmap().GetPixel(8, 8) == expected.ToBitmap().GetPixel(8, 8);
+            return StandIns.SameIcon(((NotifyIcon)Field("_notifyIcon")).Icon, expected);
         }
 
         private void ClickMenu(string text)

@@ -91,6 +91,12 @@ namespace TapiCrm.Tests
             }
         }
 
+        /// <summary>The placeholder icons differ only in colour: compares the colour of their middle.</summary>
+        public static bool SameIcon(System.Drawing.Icon icon, System.Drawing.Icon expected)
+        {
+            return icon != null && icon.ToBitmap().GetPixel(8, 8) == expected.ToBitmap().GetPixel(8, 8);
+        }
+
         public static void ForgetCredentials()
         {
             try { CredentialClass.Delete(CredentialTarget); } catch (Exception) { }
