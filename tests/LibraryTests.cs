@@ -89,6 +89,17 @@ namespace TapiCrm.Tests
         }
 
         [Fact]
+        public void SoapFetchWithIntegratedSignInReturnsTheSelectedRecordsInOrder()
+        {
+            var fetch = System.Security.SecurityElement.Escape("<fetch><entity name='donau_tapiinterface'><attribute name='donau_name' />"
+                + "<filter type='or'><condition attribute='donau_name' operator='eq' value='Firma' /><condition attribute='donau_name' operator='eq' value='tapiuser' /></filter>"
+                + "<order attribute='donau_name' descending='true' /></entity></fetch>");
+            var names = System.Xml.Linq.XDocument.Parse(_connection.ExecuteSoapFetch(fetch, StandIns.ServerUrl)).Descendants()
+                .Where(e => e.Name.LocalName == "value" && (string)e.Parent.Element(e.Name.Namespace + "key") == "donau_name").Select(e => e.Value);
+            Assert.Equal(new[] { "tapiuser", "Firma" }, names);
+        }
+
+        [Fact]
         public void FaultFromTapiManagerDisconnects()
         {
             Connect();

@@ -29,7 +29,7 @@ namespace TapiCrm.Tests
         {
             Environment.SetEnvironmentVariable("BROWSER", Path.Combine(Dir, "browser.sh"));
             Environment.SetEnvironmentVariable("BROWSER_LOG", BrowserLog);
-            _crm = Start("CrmServer.exe", "http://localhost:5555/ crmdata.xml", _crmOutput);
+            _crm = Start("CrmServer.exe", "http://localhost:5555/ crmdata.xml tapiuser", _crmOutput);
             _tapi = Start("TapiManager.exe", "4711", _tapiOutput);
             WaitFor(() => TapiOutput.Contains("hört auf"), "TAPI-Manager-Stand-in startet nicht");
             WaitFor(() => { lock (_crmOutput) return _crmOutput.ToString().Contains("hört auf"); }, "CRM-Stand-in startet nicht");

@@ -1,8 +1,9 @@
 // Stand-in for the Dynamics CRM server: answers every request under an organisation's web app URL with
 // HTTP 200, and at <org>/XRMServices/2011/Organization.svc the SOAP requests WhoAmI and RetrieveMultiple,
 // evaluating the FetchXML against the records of an XML data file (crmdata.xml beside this file).
-// Sign-in: HTTP Basic with a systemuser's domainname and password from the data file.
-// Start: mono CrmServer.exe http://localhost:5555/ crmdata.xml
+// Sign-in: HTTP Basic with a systemuser's domainname and password from the data file. A request without an
+// Authorization header stands for Windows' integrated sign-in: it is signed in as the Windows user named at the start.
+// Start: mono CrmServer.exe http://localhost:5555/ crmdata.xml [Windows-Benutzer (domainname), z.B. tapiuser]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -36,20 +37,23 @@ namespace CrmServer
         private const string ServicesNs = "http://schemas.microsoft.com/xrm/2011/Contracts/Services";
         private static readonly Type[] KnownTypes = { typeof(OptionSetValue), typeof(EntityReference), typeof(AliasedValue), typeof(Guid), typeof(Money) };
         private static Dictionary<string, List<Record>> _organisations;
+        private static string _windowsUser;
 
         public static void Main(string[] args)
         {
             if (args.Length < 1)
             {
-                Console.WriteLine("Aufruf: CrmServer.exe <URL-Präfix, z.B. http://localhost:5555/> [Datendatei]");
+                Console.WriteLine("Aufruf: CrmServer.exe <URL-Präfix, z.B. http://localhost:5555/> [Datendatei] [Windows-Benutzer]");
                 return;
             }
             var dataFile = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crmdata.xml");
             _organisations = Load(XDocument.Load(dataFile));
+            _windowsUser = args.Length > 2 ? args[2] : null;
             var listener = new HttpListener();
             listener.Prefixes.Add(args[0]);
             listener.Start();
-            Console.WriteLine("CRM-Stand-in hört auf " + args[0] + " - Organisationen: " + string.Join(", ", _organisations.Keys));
+            Console.WriteLine("CRM-Stand-in hört auf " + args[0] + " - Organisationen: " + string.Join(", ", _organisations.Keys)
+                + (_windowsUser != null ? " - Windows-Anmeldung als " + _windowsUser : ""));
             while (true)
             {
                 var context = listener.GetContext();
@@ -153,6 +157,10 @@ namespace CrmServer
 
         private static Record SignIn(string authorization, List<Record> records)
         {
+            if (authorization == null && _windowsUser != null)
+            {
+                return records.FirstOrDefault(r => r.LogicalName == "systemuser" && string.Equals(r.Get("domainname") as string, _windowsUser, StringComparison.OrdinalIgnoreCase));
+            }
             if (authorization == null || !authorization.StartsWith("Basic ")) return null;
             var pair = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6))).Split(new[] { ':' }, 2);
             return records.FirstOrDefault(r => r.LogicalName == "systemuser" && pair.Length == 2
