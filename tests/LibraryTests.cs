@@ -53,6 +53,7 @@ namespace TapiCrm.Tests
         [Fact]
         public void SignInFetchAndHandshake()
         {
+            var before = _standIns.TapiOutput.Length;
             var result = Connect();
 
             // donau_tapimanager comes from the grandparent (P2), donau_inport from the parent (P1)
@@ -66,8 +67,8 @@ namespace TapiCrm.Tests
 
             // ack, then the keepalive answer turns the icon green
             StandIns.WaitFor(() => IconSeen("grün: Verbunden mit dem TAPI-Manager"), "kein grünes Symbol");
-            Assert.Contains("<organisation>tapi</organisation>", _standIns.TapiOutput);
-            Assert.Contains("<incallClient>form</incallClient>", _standIns.TapiOutput);
+            Assert.Contains("<organisation>tapi</organisation>", _standIns.TapiOutput.Substring(before));
+            Assert.Contains("<incallClient>form</incallClient>", _standIns.TapiOutput.Substring(before));
 
             _standIns.SendFromTapiManager(_standIns.Sample("tapilineerror"));
             StandIns.WaitFor(() => IconSeen("gelb: Die TAPI-Leitung wurde vom TapiConnector nicht angemeldet:" + Environment.NewLine + "SIP:201"), "kein gelbes Symbol");
@@ -81,9 +82,28 @@ namespace TapiCrm.Tests
             answer.Join();
             Assert.Equal("tapiuser", CredentialClass.Load(StandIns.CredentialTarget).UserName);
 
-            // a second connection (Start in the tray menu) signs in with the saved credentials, no dialog
+            // a second connection (Start in the tray menu) signs in with the saved credentials, no dialog (one shown is cancelled)
             var second = new Connection(StandIns.ServerUrl, "tapi", null, "form", "http://localhost:5555", Guid.Empty, "1031");
+            var fetched = false;
+            var asked = false;
+            var watcher = new System.Threading.Thread(() =>
+            {
+                while (!fetched)
+                {
+                    var dialog = Application.OpenForms.OfType<CredDialog>().FirstOrDefault(f => f.Visible);
+                    if (dialog != null)
+                    {
+                        asked = true;
+                        dialog.Invoke(new Action(() => dialog.DialogResult = DialogResult.Cancel));
+                    }
+                    System.Threading.Thread.Sleep(100);
+                }
+            }) { IsBackground = true };
+            watcher.Start();
             second.FetchTapiInterface();
+            fetched = true;
+            watcher.Join();
+            Assert.False(asked, "Anmeldedialog trotz gespeicherter Anmeldung");
             Assert.Equal("Verbindung zum TAPI-Manager aufgebaut - Server: localhost - Port: 4711", second.ConnectSocket());
             second.SocketDisconnect();
         }

@@ -258,6 +258,10 @@ namespace TapiCrm.Tests
             SetWif(false);
             Registry.SetValue(@"HKEY_CURRENT_USER\" + ConfigKey, "CrmServer", "http://crm:1234");
             StartNotifier();
+            // the notifier's own Start thread reads the configuration too and ends at the missing WIF
+            StandIns.WaitFor(() => { var start = (Thread)Field("_connectionThread"); return start != null && !start.IsAlive; }, "Start-Thread endet nicht");
+            SetField("_regServerUrl", null);
+            SetField("_organisation", null);
             Call("ReadConfig");
             Assert.Equal("http://crm:1234", Field("_regServerUrl"));
             Assert.Equal("tapi", Field("_organisation"));

@@ -29,6 +29,9 @@ namespace TapiCrm.Tests
             {
                 globals.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             }
+            // what an earlier add-in's Startup left behind: the registry's web app URL, the version set when ReadRegistryCrmFetch ends
+            TapiOutlook.WebAppUrl = null;
+            typeof(TapiOutlook).GetField("_addInVersion", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, string.Empty);
         }
 
         private static void SetClientRegistry(string serverUrl)
@@ -46,6 +49,11 @@ namespace TapiCrm.Tests
             _host.SetApartmentState(ApartmentState.STA);
             _host.Start();
             StandIns.WaitFor(() => (_outlook = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Outlook")) != null && _outlook.IsHandleCreated, "Outlook-Fenster öffnet nicht");
+        }
+
+        private void WaitForReadRegistry()
+        {
+            StandIns.WaitFor(() => (string)Field("_addInVersion") != string.Empty, "ReadRegistryCrmFetch endet nicht");
         }
 
         private static object Field(string name)
@@ -87,19 +95,21 @@ namespace TapiCrm.Tests
         [Fact]
         public void StartupSignsInAndConnects()
         {
+            var before = _standIns.TapiOutput.Length;
             StartAndSignIn();
-            Assert.Contains("<incallClient>outlook</incallClient>", _standIns.TapiOutput);
-            Assert.Equal("http://localhost:5555/tapi", TapiIncallSocketConnection.TapiIncallSocketConnection.WebAppUrl.ToString().TrimEnd('/'));
+            Assert.Contains("<incallClient>outlook</incallClient>", _standIns.TapiOutput.Substring(before));
+            Assert.Equal("http://localhost:5555/tapi", TapiOutlook.WebAppUrl.ToString());
         }
 
         [Fact]
         public void IncallShowsPopupAndOpensRecord()
         {
             StartAndSignIn();
+            var before = _standIns.BrowserUrls().Length;
             _standIns.SendFromTapiManager(_standIns.Sample("incall"));
             IncallForm popup = null;
             StandIns.WaitFor(() => (popup = Application.OpenForms.OfType<IncallForm>().FirstOrDefault(f => f.Visible)) != null, "Popup nicht angezeigt");
-            StandIns.WaitFor(() => _standIns.BrowserUrls().Contains("http://localhost:5555/tapi/main.aspx?etn=contact&pagetype=entityrecord&navbar=off&newWindow=true&id=9b1d7e2a-0c3f-4e5a-8b6c-7d8e9f0a0002"), "Kontakt nicht geöffnet");
+            StandIns.WaitFor(() => _standIns.BrowserUrls().Skip(before).Contains("http://localhost:5555/tapi/main.aspx?etn=contact&pagetype=entityrecord&navbar=off&newWindow=true&id=9b1d7e2a-0c3f-4e5a-8b6c-7d8e9f0a0002"), "Kontakt nicht geöffnet");
             popup.Invoke(new Action(popup.Close));
         }
 
@@ -138,7 +148,7 @@ namespace TapiCrm.Tests
         {
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\MSCRMClient", false);
             StartOutlook();
-            StandIns.WaitFor(() => Field("_notifyIcon") != null, "kein Symbol");
+            WaitForReadRegistry();
             Assert.False((bool)typeof(TapiOutlook).GetField("_readRegistrySuccess", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Globals()));
             Assert.Null(Connection);
             Assert.True(IconIs("disconnected"));
@@ -149,7 +159,7 @@ namespace TapiCrm.Tests
         {
             SetClientRegistry("http://localhost:5555/tapi");
             StartOutlook();
-            StandIns.WaitFor(() => Field("_notifyIcon") != null, "kein Symbol");
+            WaitForReadRegistry();
             Assert.Null(Connection);
         }
 
