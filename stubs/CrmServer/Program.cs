@@ -157,14 +157,15 @@ namespace CrmServer
 
         private static Record SignIn(string authorization, List<Record> records)
         {
-            if (authorization == null && _windowsUser != null)
-            {
-                return records.FirstOrDefault(r => r.LogicalName == "systemuser" && string.Equals(r.Get("domainname") as string, _windowsUser, StringComparison.OrdinalIgnoreCase));
-            }
+            if (authorization == null && _windowsUser != null) return records.FirstOrDefault(r => IsUser(r, _windowsUser));
             if (authorization == null || !authorization.StartsWith("Basic ")) return null;
             var pair = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6))).Split(new[] { ':' }, 2);
-            return records.FirstOrDefault(r => r.LogicalName == "systemuser" && pair.Length == 2
-                && string.Equals(r.Get("domainname") as string, pair[0], StringComparison.OrdinalIgnoreCase) && (r.Get("password") as string) == pair[1]);
+            return records.FirstOrDefault(r => pair.Length == 2 && IsUser(r, pair[0]) && (r.Get("password") as string) == pair[1]);
+        }
+
+        private static bool IsUser(Record record, string domainname)
+        {
+            return record.LogicalName == "systemuser" && string.Equals(record.Get("domainname") as string, domainname, StringComparison.OrdinalIgnoreCase);
         }
 
         private static void Respond(HttpListenerContext context, string responseName, string resultName, object value, Type type)
