@@ -109,6 +109,18 @@ namespace TapiCrm.Tests
         }
 
         [Fact]
+        public void RedirectCheckWithoutAnswerKeepsTheSignedInClient()
+        {
+            // the web app URL (the Outlook client's WebAppURL) refuses the connection: no HTTP response at all
+            var outlook = new Connection(StandIns.ServerUrl, "tapi", new Uri("http://localhost:1/tapi"), "outlook", null, Guid.Empty, "1031");
+            var answer = StandIns.AnswerSignIn(false, Tuple.Create("tapiuser", "geheim"));
+            outlook.FetchTapiInterface();
+            answer.Join();
+            Assert.Equal("Verbindung zum TAPI-Manager aufgebaut - Server: localhost - Port: 4711", outlook.ConnectSocket());
+            outlook.SocketDisconnect();
+        }
+
+        [Fact]
         public void SoapFetchWithIntegratedSignInReturnsTheSelectedRecordsInOrder()
         {
             var fetch = System.Security.SecurityElement.Escape("<fetch><entity name='donau_tapiinterface'><attribute name='donau_name' />"

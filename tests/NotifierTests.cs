@@ -200,6 +200,15 @@ namespace TapiCrm.Tests
             StandIns.WaitFor(() => Text("lbl_error") == "Die Windows Identity Foundation ist nicht installiert", "kein WIF-Hinweis");
             Assert.True(IconIs("Disconnected"));
             Assert.Null(Field("_connectionObj"));
+
+            // installed later: Start in the tray menu creates the connection, connects it, and an incoming call shows the popup
+            SetWif(true);
+            _form.BeginInvoke(new Action(((MenuItem)Field("_menuItemEin")).PerformClick));
+            SignInAndWaitForGreen();
+            _standIns.SendFromTapiManager(_standIns.Sample("incall"));
+            TapiIncallSocketConnection.IncallForm popup = null;
+            StandIns.WaitFor(() => (popup = Application.OpenForms.OfType<TapiIncallSocketConnection.IncallForm>().FirstOrDefault(f => f.Visible)) != null, "Popup nicht angezeigt");
+            popup.Invoke(new Action(popup.Close));
         }
 
         [Fact]

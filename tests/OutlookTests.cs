@@ -152,6 +152,7 @@ namespace TapiCrm.Tests
             Assert.False((bool)typeof(TapiOutlook).GetField("_readRegistrySuccess", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Globals()));
             Assert.Null(Connection);
             Assert.True(IconIs("disconnected"));
+            ClickMenu("Trennen");
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 // Stand-in for the TAPI manager: accepts the library's TCP connections on 127.0.0.1:<port>. Each message is a
 // 2-byte big-endian length, then UTF-8 XML <tapiaction name="...">. It answers initincall with ack (carrying
 // the line) and incalltest with incalltestack, and sends every XML message typed on its standard input (one per
-// line) to the connected clients (samples/ has one message of each type).
+// line) to the connected clients (samples/ has one message of each type). Each message goes out in two parts with a short
+// pause between them, as TCP may deliver it.
 // Start: mono TapiManager.exe 4711 [line, e.g. SIP:201]
 using System;
 using System.Collections.Generic;
@@ -105,7 +106,12 @@ namespace TapiManager
             body.CopyTo(message, 2);
             try
             {
-                lock (client) client.Send(message);
+                lock (client)
+                {
+                    client.Send(message, 0, message.Length / 2, SocketFlags.None);
+                    Thread.Sleep(50);
+                    client.Send(message, message.Length / 2, message.Length - message.Length / 2, SocketFlags.None);
+                }
                 Console.WriteLine("Gesendet: " + xml);
             }
             catch (Exception ex)

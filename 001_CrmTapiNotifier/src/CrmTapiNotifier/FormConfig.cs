@@ -404,7 +404,7 @@ namespace CrmTapiNotifier
                 if (_connectionThread != null)
                 {
                     WriteLog("StartConnectionThread - ThreadState: " + _connectionThread.ThreadState + " - isAlive: " + _connectionThread.IsAlive, Color.Black);
-                    if (_connectionThread.ThreadState != System.Threading.ThreadState.Running)
+                    if ((_connectionThread.ThreadState & ~System.Threading.ThreadState.Background) != System.Threading.ThreadState.Running)
                     {
                         try
                         {
@@ -478,6 +478,8 @@ namespace CrmTapiNotifier
 							_connectionObj.ShowIncallPopup += ConnectionObjShowIncallPopup;
 						    _connectionObj.ClearLog += _connectionObj_ClearLog;
 
+							TapiIncallSocketConnection.TapiIncallSocketConnection.WriteSockErrMsg -= TapiIncallSocketConnectionWriteSockErrMsg;
+							TapiIncallSocketConnection.TapiIncallSocketConnection.WriteStaticSockMsg -= TapiIncallSocketConnectionWriteSockInfoMsg;
 							TapiIncallSocketConnection.TapiIncallSocketConnection.WriteSockErrMsg += TapiIncallSocketConnectionWriteSockErrMsg;
 							TapiIncallSocketConnection.TapiIncallSocketConnection.WriteStaticSockMsg += TapiIncallSocketConnectionWriteSockInfoMsg;
 
@@ -546,8 +548,9 @@ namespace CrmTapiNotifier
 				var serverAndProtokoll = this._regServerUrl.Split(new[] { '/' });
 				if (serverAndProtokoll.Length > 3 || serverAndProtokoll.Length == 2)
 				{
-					tb_crmserverurl.Text = this._regServerUrl;
-					tb_organisation.Text = this._organisation;
+					this._serverUrl = string.Empty;
+					SetCrmServer(this._regServerUrl);
+					SetOrganisation(this._organisation);
 					SetErrorLabel(@"Der CRM Server kann nicht identifiziert werden" + Environment.NewLine + @"Server: " + this._regServerUrl);
 					SetShow(string.Empty);
 					SetWindowState();
@@ -904,6 +907,7 @@ namespace CrmTapiNotifier
 				{
 					try
 					{
+						_formLog.Dispose();
 						_formLog = new FormLog();
 						_formLog.Shown += FormLogShown;
                         _formLog.Closing += _formLog_Closing;
@@ -1175,6 +1179,14 @@ namespace CrmTapiNotifier
 			                _connectionObj.SetGreenIco += ConnectionObjSetGreenIco;
 			                _connectionObj.WriteSockMsg += TapiIncallSocketConnectionWriteSockMsg;
 			                _connectionObj.WriteSockErrorMsg += TapiIncallSocketConnectionWriteSockErrorMsg;
+			                _connectionObj.ShowIncallPopup += ConnectionObjShowIncallPopup;
+			                _connectionObj.ClearLog += _connectionObj_ClearLog;
+			                TapiIncallSocketConnection.TapiIncallSocketConnection.WriteSockErrMsg -= TapiIncallSocketConnectionWriteSockErrMsg;
+			                TapiIncallSocketConnection.TapiIncallSocketConnection.WriteStaticSockMsg -= TapiIncallSocketConnectionWriteSockInfoMsg;
+			                TapiIncallSocketConnection.TapiIncallSocketConnection.WriteSockErrMsg += TapiIncallSocketConnectionWriteSockErrMsg;
+			                TapiIncallSocketConnection.TapiIncallSocketConnection.WriteStaticSockMsg += TapiIncallSocketConnectionWriteSockInfoMsg;
+			                _connectionObj.FetchTapiInterface();
+			                _connectionObj.ConnectSocket();
 			            }
 			        }
 			        catch (WebException webex)

@@ -339,9 +339,9 @@ namespace TapiIncallSocketConnection
                     }
                     catch (WebException ex)
                     {
-                        if (!ex.Response.ResponseUri.ToString().StartsWith(WebAppUrl.ToString()) && !ex.Response.ResponseUri.ToString().Contains("authentication:windows"))
+                        if (ex.Response == null || (!ex.Response.ResponseUri.ToString().StartsWith(WebAppUrl.ToString()) && !ex.Response.ResponseUri.ToString().Contains("authentication:windows")))
                         {
-                            WriteErrorLog("GetService - WebRequest - WebException" + Environment.NewLine + "ResponseUri: " + (ex.Response.ResponseUri == null ? "" : ex.Response.ResponseUri.ToString()) + Environment.NewLine + ex.Message);
+                            WriteErrorLog("GetService - WebRequest - WebException" + Environment.NewLine + "ResponseUri: " + (ex.Response == null || ex.Response.ResponseUri == null ? "" : ex.Response.ResponseUri.ToString()) + Environment.NewLine + ex.Message);
                         }
                     }
                     catch (Exception ex)
@@ -1083,6 +1083,28 @@ namespace TapiIncallSocketConnection
             #region Receive Complete
             if (e.LastOperation == SocketAsyncOperation.Receive && e.SocketError == SocketError.Success)
             {
+                #region Rest der Nachricht empfangen
+                if (e.BytesTransferred > 0 && e.Offset + e.BytesTransferred < e.Buffer.Length)
+                {
+                    var restArgs = new SocketAsyncEventArgs();
+                    restArgs.SetBuffer(e.Buffer, e.Offset + e.BytesTransferred, e.Buffer.Length - e.Offset - e.BytesTransferred);
+                    restArgs.UserToken = e.UserToken;
+                    restArgs.Completed += InitArgsCompleted;
+                    try
+                    {
+                        if (!_outlookSocket.ReceiveAsync(restArgs))
+                        {
+                            InitArgsCompleted(null, restArgs);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        WriteErrorLog("Exception: InitArgs_Completed - Rest der Nachricht" + Environment.NewLine + ex.Message + Environment.NewLine + "ExceptionType: " + ex.GetType().Name);
+                    }
+                    e.Dispose();
+                    return;
+                }
+                #endregion
                 string strData = string.Empty;
                 #region Receive Lenght Information
                 if (_receiveLenght)
@@ -1202,6 +1224,8 @@ namespace TapiIncallSocketConnection
                                             };
                                             float InUse = CommittedBytes.NextValue();
                                             WriteLog("PerformanceCounter - Committed Bytes In Use: " + InUse + " %");
+                                            CommittedBytes.Dispose();
+                                            Proc.Dispose();
                                         }
                                     }
 
@@ -1934,7 +1958,7 @@ namespace TapiIncallSocketConnection
                 extraqs.Append("?etc=4210&directioncode=0&phonenumber=" + number);
                 extraqs.Append("&donau_tapi=");
                 extraqs.Append(HttpUtility.UrlEncode(parameter.ToString()));
-                urlorg.Append(WebAppUrl);
+                urlorg.Append(WebAppUrl.ToString().TrimEnd('/'));
                 urlorg.Append("/main.aspx?etc=4210");
                 urlorg.Append("&extraqs=");
                 urlorg.Append(HttpUtility.UrlEncode(extraqs.ToString()));
@@ -2225,7 +2249,7 @@ namespace TapiIncallSocketConnection
             WriteLog("getPopupContent - popupLine: " + popupLine, Color.Green);
             content.CalledNumber = (res.CalledNumber);
 
-            content.CalledNumber = (res.CallerNumber);
+            content.CallerNumber = (res.CallerNumber);
 
 
             content.PopupLine = popupLine;

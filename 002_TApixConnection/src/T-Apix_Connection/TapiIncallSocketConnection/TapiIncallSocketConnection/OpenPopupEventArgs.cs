@@ -31,6 +31,7 @@ namespace TapiIncallSocketConnection
         public class Content
         {
             public string CalledNumber { get; set; }
+            public string CallerNumber { get; set; }
             public string PopupLine { get; set; }
             public string TapiLine { get; set; }
             public string UserLanguageCode { get; set; }

@@ -175,7 +175,10 @@ namespace TapiOutlook2016
         private void MenuItemDisconnectClick(object sender, System.EventArgs e)
         {
             _allowTip = true;
-            _connectionObj.SocketDisconnect();
+            if (_connectionObj != null)
+            {
+                _connectionObj.SocketDisconnect();
+            }
         }
 
         private void MenuItemConnectClick(object sender, System.EventArgs e)
@@ -222,7 +225,10 @@ namespace TapiOutlook2016
 
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
         {
-            _connectionObj.SocketDisconnect();
+            if (_connectionObj != null)
+            {
+                _connectionObj.SocketDisconnect();
+            }
         }
 
         private void _connectionObj_SetGreenIco(object source, WriteSocketMsgEventArgs e)
@@ -364,6 +370,10 @@ namespace TapiOutlook2016
             {
                 WriteLog("ReadRegistry - WebAppURL - Exception" + Environment.NewLine + ex.Message, Color.Black);
             }
+            finally
+            {
+                regKey.Close();
+            }
 
             return false;
 
@@ -474,12 +484,12 @@ namespace TapiOutlook2016
                         if (richTextBox != null)
                         {
                             string txt = DateTime.Now.ToLocalTime() + " - " + msg + Environment.NewLine;
-                            int start = txt.Length;
+                            int start = richTextBox.TextLength;
                             richTextBox.AppendText(txt);
-                            int end = richTextBox.Text.Length - start;
+                            int end = richTextBox.TextLength - start;
                             if (end > 0)
                             {
-                                richTextBox.Select(end, start);
+                                richTextBox.Select(start, end);
                                 richTextBox.SelectionColor = Color.Red;
                             }
                             richTextBox.AppendText(Environment.NewLine);
