@@ -1055,11 +1055,11 @@ namespace TapiIncallSocketConnection
 
 			try
 			{
+				_receiveLenght = true;
 				if (!_outlookSocket.ReceiveAsync(_initArgs))
 				{
 					InitArgsCompleted(null, _initArgs);
 				}
-				_receiveLenght = true;
 			}
 			catch (SocketException ex)
 			{
