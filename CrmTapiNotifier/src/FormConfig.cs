@@ -16,7 +16,6 @@ using System.Globalization;
 using System.Drawing;
 
 using TapiIncallSocketConnection;
-using WriteSocketMsgEventArgs = TapiIncallSocketConnection.WriteLogEventArgs;
 
 // ReSharper disable once CheckNamespace
 namespace CrmTapiNotifier
@@ -525,13 +524,13 @@ namespace CrmTapiNotifier
 			    WriteLog("_connectionObj ist null", Color.Black);
 		}
 
-        private void TapiIncallSocketConnectionWriteSockErrMsg(object sender, WriteSocketMsgEventArgs e)
+        private void TapiIncallSocketConnectionWriteSockErrMsg(object sender, WriteLogEventArgs e)
         {
             if (!string.IsNullOrEmpty(e.Message))
                 WriteErrorLog(e.Message);
         }
 
-        private void TapiIncallSocketConnectionWriteSockInfoMsg(object sender, WriteSocketMsgEventArgs e)
+        private void TapiIncallSocketConnectionWriteSockInfoMsg(object sender, WriteLogEventArgs e)
         {
             if (!string.IsNullOrEmpty(e.Message))
             {
@@ -1210,29 +1209,29 @@ namespace CrmTapiNotifier
 			}
 		}
 
-		private void ConnectionObjSetGreenIco(object sender, WriteSocketMsgEventArgs e)
+		private void ConnectionObjSetGreenIco(object sender, WriteLogEventArgs e)
 		{
 			if (!string.IsNullOrEmpty(e.Message))
 				SetGreenIcon(e.Message);
 		}
-		private void ConnectionObjSetYellowIco(object sender, WriteSocketMsgEventArgs e)
+		private void ConnectionObjSetYellowIco(object sender, WriteLogEventArgs e)
 		{
 			if (!string.IsNullOrEmpty(e.Message))
 				SetYellowIcon(e.Message);
 		}
-		private void ConnectionObjSetRedIco(object sender, WriteSocketMsgEventArgs e)
+		private void ConnectionObjSetRedIco(object sender, WriteLogEventArgs e)
 		{
 			if (!string.IsNullOrEmpty(e.Message))
 				SetRedIcon(e.Message);
 		}
 
-		private void TapiIncallSocketConnectionWriteSockErrorMsg(object sender, WriteSocketMsgEventArgs e)
+		private void TapiIncallSocketConnectionWriteSockErrorMsg(object sender, WriteLogEventArgs e)
 		{
 			if (!string.IsNullOrEmpty(e.Message))
 				WriteErrorLog(e.Message);
 		}
 
-		private void TapiIncallSocketConnectionWriteSockMsg(object sender, WriteSocketMsgEventArgs e)
+		private void TapiIncallSocketConnectionWriteSockMsg(object sender, WriteLogEventArgs e)
 		{
 			if (!string.IsNullOrEmpty(e.Message))
 				WriteLog(e.Message, e.Color);

@@ -21,8 +21,6 @@ using Microsoft.Xrm.Tooling.Connector;
 using Microsoft.Xrm.Sdk.Query;
 using System.ServiceModel;
 using System.Globalization;
-using WriteSocketMsgEventArgs = TapiIncallSocketConnection.WriteLogEventArgs;
-using OpenDataSetEventArgs = TapiIncallSocketConnection.OpenDatasetEventArgs;
 
 namespace TapiIncallSocketConnection
 {
@@ -83,16 +81,16 @@ namespace TapiIncallSocketConnection
 		private string _lastError;
 		private bool _errorFound;
 		public string paramLog = "0";
-		public event EventHandler<WriteSocketMsgEventArgs> WriteSockMsg;
-		public static event EventHandler<WriteSocketMsgEventArgs> WriteStaticSockMsg;
-		public event EventHandler<WriteSocketMsgEventArgs> WriteSockErrorMsg;
-		public static event EventHandler<WriteSocketMsgEventArgs> WriteSockErrMsg;
-		public event EventHandler<WriteSocketMsgEventArgs> SetRedIco;
-		public event EventHandler<WriteSocketMsgEventArgs> SetYellowIco;
-		public event EventHandler<WriteSocketMsgEventArgs> SetGreenIco;
+		public event EventHandler<WriteLogEventArgs> WriteSockMsg;
+		public static event EventHandler<WriteLogEventArgs> WriteStaticSockMsg;
+		public event EventHandler<WriteLogEventArgs> WriteSockErrorMsg;
+		public static event EventHandler<WriteLogEventArgs> WriteSockErrMsg;
+		public event EventHandler<WriteLogEventArgs> SetRedIco;
+		public event EventHandler<WriteLogEventArgs> SetYellowIco;
+		public event EventHandler<WriteLogEventArgs> SetGreenIco;
 		public event EventHandler<EventArgs> ClearLog;
 		public event EventHandler<OpenPopupEventArgs> ShowIncallPopup;
-		public event EventHandler<OpenDataSetEventArgs> ShowDataSet;
+		public event EventHandler<OpenDatasetEventArgs> ShowDataSet;
 		public static Uri WebAppUrl { get; set; }
 		public static string DatasetId { get; set; }
 		public string Domain;
@@ -1577,7 +1575,7 @@ namespace TapiIncallSocketConnection
             {
                 if (WriteSockMsg != null)
                 {
-                    WriteSockMsg.Invoke(null, new WriteSocketMsgEventArgs(msg, color));
+                    WriteSockMsg.Invoke(null, new WriteLogEventArgs(msg, color));
                 }
             }
             catch (Exception)
@@ -1591,7 +1589,7 @@ namespace TapiIncallSocketConnection
             {
                 if (WriteStaticSockMsg != null)
                 {
-                    WriteStaticSockMsg.Invoke(null, new WriteSocketMsgEventArgs(msg, color));
+                    WriteStaticSockMsg.Invoke(null, new WriteLogEventArgs(msg, color));
                 }
             }
             catch (Exception)
@@ -1605,7 +1603,7 @@ namespace TapiIncallSocketConnection
             {
                 if (WriteSockErrorMsg != null)
                 {
-                    WriteSockErrorMsg.Invoke(null, new WriteSocketMsgEventArgs(msg, color));
+                    WriteSockErrorMsg.Invoke(null, new WriteLogEventArgs(msg, color));
                 }
             }
             catch (Exception)
@@ -1619,7 +1617,7 @@ namespace TapiIncallSocketConnection
             {
                 if (WriteSockErrMsg != null)
                 {
-                    WriteSockErrMsg.Invoke(null, new WriteSocketMsgEventArgs(msg, color));
+                    WriteSockErrMsg.Invoke(null, new WriteLogEventArgs(msg, color));
                 }
             }
             catch (Exception)
@@ -1634,7 +1632,7 @@ namespace TapiIncallSocketConnection
             {
                 if (SetRedIco != null)
                 {
-                    SetRedIco.Invoke(this, new WriteSocketMsgEventArgs(msg, color));
+                    SetRedIco.Invoke(this, new WriteLogEventArgs(msg, color));
                 }
             }
             catch (Exception)
@@ -1648,7 +1646,7 @@ namespace TapiIncallSocketConnection
             {
                 if (SetYellowIco != null)
                 {
-                    SetYellowIco.Invoke(this, new WriteSocketMsgEventArgs(msg, color));
+                    SetYellowIco.Invoke(this, new WriteLogEventArgs(msg, color));
                 }
             }
             catch (Exception)
@@ -1662,7 +1660,7 @@ namespace TapiIncallSocketConnection
             {
                 if (SetGreenIco != null)
                 {
-                    SetGreenIco.Invoke(this, new WriteSocketMsgEventArgs(msg, color));
+                    SetGreenIco.Invoke(this, new WriteLogEventArgs(msg, color));
                 }
             }
             catch (Exception)

@@ -5,9 +5,7 @@ using System.Resources;
 using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
-using Ctacc = Microsoft.Office.Interop.Outlook;
 using TapiIncallSocketConnection;
-using WriteSocketMsgEventArgs = TapiIncallSocketConnection.WriteLogEventArgs;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Tools.Outlook;
 using Microsoft.Win32;
@@ -231,7 +229,7 @@ namespace TapiOutlook2016
             }
         }
 
-        private void _connectionObj_SetGreenIco(object source, WriteSocketMsgEventArgs e)
+        private void _connectionObj_SetGreenIco(object source, WriteLogEventArgs e)
         {
             if (!string.IsNullOrEmpty(e.Message))
             {
@@ -239,7 +237,7 @@ namespace TapiOutlook2016
             }
         }
 
-        private void _connectionObj_SetYellowIco(object source, WriteSocketMsgEventArgs e)
+        private void _connectionObj_SetYellowIco(object source, WriteLogEventArgs e)
         {
             if (!string.IsNullOrEmpty(e.Message))
             {
@@ -247,7 +245,7 @@ namespace TapiOutlook2016
             }
         }
 
-        private void _connectionObj_SetRedIco(object source, WriteSocketMsgEventArgs e)
+        private void _connectionObj_SetRedIco(object source, WriteLogEventArgs e)
         {
             if (!string.IsNullOrEmpty(e.Message))
             {
@@ -255,7 +253,7 @@ namespace TapiOutlook2016
             }
         }
 
-        private void _connectionObj_WriteSockMsg(object source, WriteSocketMsgEventArgs e)
+        private void _connectionObj_WriteSockMsg(object source, WriteLogEventArgs e)
         {
             if (!string.IsNullOrEmpty(e.Message))
             {
@@ -306,7 +304,7 @@ namespace TapiOutlook2016
             }
         }
 
-        private void TapiIncallSocketConnection_WriteSockErrorMsg(object sender, WriteSocketMsgEventArgs e)
+        private void TapiIncallSocketConnection_WriteSockErrorMsg(object sender, WriteLogEventArgs e)
         {
             if (!string.IsNullOrEmpty(e.Message))
             {
