@@ -28,7 +28,7 @@ namespace TapiIncallSocketConnection
 	{
 		private static ResourceManager _resourceManager;
 
-        public List<FoundDaten> __foundlist = new List<FoundDaten>();
+        public List<FoundDaten> FoundList = new List<FoundDaten>();
 		
 		private const string tresorkey = "Microsoft_CRM_";
 		private string _command;
@@ -109,11 +109,11 @@ namespace TapiIncallSocketConnection
 			var urlParts = serverUrl.Split('/');
 			var startIndex = serverUrl.IndexOf("//", StringComparison.Ordinal);
 			var hostwithPath = serverUrl.Substring(startIndex + 2);
-			var _host = hostwithPath.Split('/')[0];
+			var host = hostwithPath.Split('/')[0];
 			WebAppUrl = webAppUrl;
-			if (WebAppUrl == null && _host != string.Empty)
+			if (WebAppUrl == null && host != string.Empty)
 			{
-				WebAppUrl = _host.ToLower().StartsWith(orgname.ToLower()) || _host.ToLower().EndsWith(".dynamics.com") ? new Uri(urlParts[0] + "//" + _host) : new Uri(urlParts[0] + "//" + _host + "/" + orgname);
+				WebAppUrl = host.ToLower().StartsWith(orgname.ToLower()) || host.ToLower().EndsWith(".dynamics.com") ? new Uri(urlParts[0] + "//" + host) : new Uri(urlParts[0] + "//" + host + "/" + orgname);
 			}
 			_serverUrl = serverUrl;
 			_regServerUrl = regServerUrl;
@@ -199,8 +199,7 @@ namespace TapiIncallSocketConnection
             string status = "start";
             try
             {
-                Uri webApp;
-                webApp = new Uri(_serverUrl);
+                var webApp = new Uri(_serverUrl);
 
                 if (_incallClient == "outlook")
                 {
@@ -407,11 +406,11 @@ namespace TapiIncallSocketConnection
 			{
 				WriteLog(GetStringFromRecource("C10002", _lcid) + Environment.NewLine + tresorkey + _myProps.Protocoll + "://" + _myProps.Host + "/" + Environment.NewLine);
 
-				CredentialClass.Credential _vaultCredential = CredentialClass.Load(tresorkey + _myProps.Protocoll + "://" + _myProps.Host + "/");
+				CredentialClass.Credential credential = CredentialClass.Load(tresorkey + _myProps.Protocoll + "://" + _myProps.Host + "/");
 
 				WriteLog(GetStringFromRecource("C10004", _lcid) + Environment.NewLine);
-				username = _vaultCredential.UserName;
-				password = _vaultCredential.CredentialBlob;
+				username = credential.UserName;
+				password = credential.CredentialBlob;
 				return true;
 			}
 			catch (Exception)
@@ -425,11 +424,11 @@ namespace TapiIncallSocketConnection
 			try
 			{
 				WriteLog(GetStringFromRecource("C10002", _lcid) + Environment.NewLine + tresorkey + _myProps.Protocoll + "://" + _myProps.Host + "/");
-				CredentialClass.Credential _vaultCredential = CredentialClass.Load(tresorkey + _myProps.Protocoll + "://" + _myProps.Host + "/");
+				CredentialClass.Credential credential = CredentialClass.Load(tresorkey + _myProps.Protocoll + "://" + _myProps.Host + "/");
 
 				WriteLog(GetStringFromRecource("C10004", _lcid) + Environment.NewLine);
-				username = _vaultCredential.UserName;
-				password = _vaultCredential.CredentialBlob;
+				username = credential.UserName;
+				password = credential.CredentialBlob;
 				return true;
 			}
 			catch (Exception e)
@@ -712,8 +711,8 @@ namespace TapiIncallSocketConnection
 					WriteLog(MethodBase.GetCurrentMethod().Name + " - " + GetStringFromRecource("F10000", _lcid) + Environment.NewLine);
 					return;
 				}
-				var fetchstrild = PrepareFetch();
-				EntityCollection fetchResult = _orgServ.RetrieveMultiple(new FetchExpression(fetchstrild));
+				var fetchstr = PrepareFetch();
+				EntityCollection fetchResult = _orgServ.RetrieveMultiple(new FetchExpression(fetchstr));
 				if (fetchResult != null && fetchResult.Entities.Count > 0)
 				{
 					WriteLog(MethodBase.GetCurrentMethod().Name + " - " + GetStringFromRecource("F10001", _lcid) + fetchResult.Entities.Count + Environment.NewLine);
@@ -1305,12 +1304,12 @@ namespace TapiIncallSocketConnection
                                     }
                                     WriteLog("initArgsConpleted - incallDataSetToOpen: " + incallDataSetToOpen.ToString(), Color.Blue);
 
-                                    this.__foundlist = res.FoundList;
+                                    FoundList = res.FoundList;
 
-                                    if (__foundlist != null && __foundlist.Count > 0)
+                                    if (FoundList != null && FoundList.Count > 0)
                                     {
-                                        FoundDaten der = (FoundDaten)(__foundlist[0]);
-                                        phonecallUrl = GetPhonecallUrl(der.Entity, der.Id.ToString(), der.Typecode.ToString(CultureInfo.InvariantCulture), der.Name, res.CallerNumber, res.CallIdentity, res.PhonecallAtConnect, _tapiline);
+                                        var firstFound = FoundList[0];
+                                        phonecallUrl = GetPhonecallUrl(firstFound.Entity, firstFound.Id.ToString(), firstFound.Typecode.ToString(CultureInfo.InvariantCulture), firstFound.Name, res.CallerNumber, res.CallIdentity, res.PhonecallAtConnect, _tapiline);
                                         WriteLog("initArgsConpleted - phonecallUrl: " + phonecallUrl);
                                     }
                                     else
@@ -1350,12 +1349,12 @@ namespace TapiIncallSocketConnection
                                         WriteErrorLog("Start PopupThread - Incall" + Environment.NewLine + popupEx.Message + Environment.NewLine + "ExceptionType: " + popupEx.GetType().Name);
                                     }
 
-                                    string targetDataSetToOpen = GetOpenDataUrl(__foundlist);
+                                    string targetDataSetToOpen = GetOpenDataUrl(FoundList);
                                     if (incallDataSetToOpen && !string.IsNullOrEmpty(targetDataSetToOpen))
                                     {
                                         OpenStandardBrowser(targetDataSetToOpen);
                                     }
-                                    if (__foundlist == null || (__foundlist != null && __foundlist.Count == 0))
+                                    if (FoundList == null || (FoundList != null && FoundList.Count == 0))
                                     {
                                         if (incallDataSetToOpen && !string.IsNullOrEmpty(res.DatasetPhoneNumber))
                                         {
@@ -1397,10 +1396,10 @@ namespace TapiIncallSocketConnection
                                             {
                                                 WriteLog("connected empfangen: PrePrepareOpenPhonecall - OpenPhonecall: " + res.OpenPhonecall + " - Anzahl: " + globalFoundStrArr.Length + Environment.NewLine);
                                                 bool incallPhoneCallToOpen = PrePrepareOpenPhonecall(globalOpenPhoneCall, globalFoundStrArr);
-                                                if (__foundlist != null && __foundlist.Count > 0)
+                                                if (FoundList != null && FoundList.Count > 0)
                                                 {
-                                                    FoundDaten der = (FoundDaten)(__foundlist[0]);
-                                                    phonecallUrl = GetPhonecallUrl(der.Entity, der.Id.ToString(), der.Typecode.ToString(CultureInfo.InvariantCulture), der.Name, res.CallerNumber, res.CallIdentity, res.PhonecallAtConnect, _tapiline);
+                                                    var firstFound = FoundList[0];
+                                                    phonecallUrl = GetPhonecallUrl(firstFound.Entity, firstFound.Id.ToString(), firstFound.Typecode.ToString(CultureInfo.InvariantCulture), firstFound.Name, res.CallerNumber, res.CallIdentity, res.PhonecallAtConnect, _tapiline);
                                                     WriteLog("initArgsConpleted - phonecallUrl: " + phonecallUrl);
                                                 }
                                                 else
@@ -1424,12 +1423,12 @@ namespace TapiIncallSocketConnection
                                                 connectedDataSetToOpen = false;
                                             }
                                             WriteLog("initArgsConpleted - connectedDataSetToOpen: " + connectedDataSetToOpen.ToString(), Color.Blue);
-                                            targetDataSetToOpen = GetOpenDataUrl(__foundlist);
+                                            targetDataSetToOpen = GetOpenDataUrl(FoundList);
                                             if (connectedDataSetToOpen && !string.IsNullOrEmpty(targetDataSetToOpen))
                                             {
                                                 OpenStandardBrowser(targetDataSetToOpen);
                                             }
-                                            if (__foundlist == null || (__foundlist != null && __foundlist.Count == 0))
+                                            if (FoundList == null || (FoundList != null && FoundList.Count == 0))
                                             {
                                                 if (connectedDataSetToOpen && !string.IsNullOrEmpty(res.DatasetPhoneNumber))
                                                 {
@@ -1848,8 +1847,8 @@ namespace TapiIncallSocketConnection
             {
                 WriteErrorLog("showTapiPopup - Popup erzeugen - Exception - " + ex.Message + " - ExceptionType: " + ex.GetType().Name + Environment.NewLine + "Status: " + popupSource + Environment.NewLine + "Source: " + source);
             }
-            var globalvar_showPopup = DateTime.Now.Subtract(global_showPopupDateTime);
-            WriteInfoLog("showTapiPopup - Popup initialisiert nach " + globalvar_showPopup.TotalMilliseconds + " Millisekunden" + Environment.NewLine, Color.Blue);
+            var initializedAfter = DateTime.Now.Subtract(global_showPopupDateTime);
+            WriteInfoLog("showTapiPopup - Popup initialisiert nach " + initializedAfter.TotalMilliseconds + " Millisekunden" + Environment.NewLine, Color.Blue);
         }
 
         private void popupForm_Shown(object sender, EventArgs e)
@@ -1873,7 +1872,6 @@ namespace TapiIncallSocketConnection
 
         private void IncallForm_OpenPhonecallEvent(object sender, OpenPhonecallEventArgs e)
         {
-            var phonecallDaten = e.PhonecallDaten;
             FoundDaten foundDaten = e.FoundDaten;
 
             _openPhonecallThread = new Thread(PrepareOpenPhonecall);
@@ -2082,33 +2080,33 @@ namespace TapiIncallSocketConnection
         {
             var value = new StringBuilder();
             string targetDataSetToOpen = string.Empty;
-            if (__foundlist != null && __foundlist.Count > 0)
+            if (foundList != null && foundList.Count > 0)
             {
                 value.AppendLine("evtl. Datensatz öffnen");
-                value.AppendLine("Anzahl der Treffer: " + __foundlist.Count);
+                value.AppendLine("Anzahl der Treffer: " + foundList.Count);
                 string targetAccount = string.Empty;
                 string entityAccount = string.Empty;
                 string nameAccount = string.Empty;
-                foreach (var foundList1 in __foundlist)
+                foreach (var found in foundList)
                 {
-                    value.AppendLine("Entity: " + foundList1.Entity);
-                    switch (foundList1.Entity)
+                    value.AppendLine("Entity: " + found.Entity);
+                    switch (found.Entity)
                     {
                         case "account":
                             if (!string.IsNullOrEmpty(targetAccount))
                             {
                                 continue;
                             }
-                            targetAccount = WebAppUrl.ToString().TrimEnd('/') + "/main.aspx?etn=account&pagetype=entityrecord&navbar=off&newWindow=true&id=" + foundList1.Id;
+                            targetAccount = WebAppUrl.ToString().TrimEnd('/') + "/main.aspx?etn=account&pagetype=entityrecord&navbar=off&newWindow=true&id=" + found.Id;
                             entityAccount = "Account";
-                            nameAccount = foundList1.Name;
+                            nameAccount = found.Name;
                             break;
                         case "contact":
                             if (string.IsNullOrEmpty(entityAccount) || (!string.IsNullOrEmpty(entityAccount) && entityAccount != "Contact"))
                             {
-                                targetAccount = WebAppUrl.ToString().TrimEnd('/') + "/main.aspx?etn=contact&pagetype=entityrecord&navbar=off&newWindow=true&id=" + foundList1.Id;
+                                targetAccount = WebAppUrl.ToString().TrimEnd('/') + "/main.aspx?etn=contact&pagetype=entityrecord&navbar=off&newWindow=true&id=" + found.Id;
                                 entityAccount = "Contact";
-                                nameAccount = foundList1.Name;
+                                nameAccount = found.Name;
                             }
 
                             break;
@@ -2214,8 +2212,7 @@ namespace TapiIncallSocketConnection
             OpenPopupEventArgs.Content content = new OpenPopupEventArgs.Content();
             WriteLog("getPopupUrl - Anzahl der Treffer: " + foundStrArr.Length, Color.Green);
             string access = "intern";
-            string splitter1 = "//";
-            string[] adresses = WebAppUrl.ToString().Split(splitter1.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            string[] adresses = WebAppUrl.ToString().Split("//".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             if (adresses.Length == 2)
             {
                 WriteInfoLog("getPopupUrl - Host: " + adresses[1], Color.Green);
@@ -2245,9 +2242,9 @@ namespace TapiIncallSocketConnection
                 }
             }
             WriteLog("getPopupContent - popupLine: " + popupLine, Color.Green);
-            content.CalledNumber = (res.CalledNumber);
+            content.CalledNumber = res.CalledNumber;
 
-            content.CallerNumber = (res.CallerNumber);
+            content.CallerNumber = res.CallerNumber;
 
 
             content.PopupLine = popupLine;
