@@ -13,11 +13,11 @@ namespace CrmTapiNotifier
         const int WM_DESTROY = 0x2;
         protected override void WndProc(ref System.Windows.Forms.Message m)
         {
-            if ((m.Msg == WM_PARENTNOTIFY))
+            if (m.Msg == WM_PARENTNOTIFY)
             {
-                if ((this.DesignMode == false))
+                if (!this.DesignMode)
                 {
-                    if ((m.WParam.ToInt32() == WM_DESTROY))
+                    if (m.WParam.ToInt32() == WM_DESTROY)
                     {
                         Closing?.Invoke(this, System.EventArgs.Empty);
                     }

@@ -938,8 +938,7 @@ namespace CrmTapiNotifier
 		{
 		    _log = true;
             StringBuilder logCfg = new StringBuilder();
-            StringBuilder sbx = new StringBuilder();
-            string assemblyVersionn = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            string assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             if (this._readRegistrySuccess)
             {
                 if (!string.IsNullOrEmpty(_readRegistrySuccessInfo))
@@ -949,14 +948,14 @@ namespace CrmTapiNotifier
                 }
                 logCfg.AppendLine("CRM-Server-URL: " + _serverUrl);
                 logCfg.AppendLine("CRM-Org: " + _organisation);
-                logCfg.AppendLine("Version: " + assemblyVersionn);
+                logCfg.AppendLine("Version: " + assemblyVersion);
                 logCfg.AppendLine("LCID: " + CultureInfo.InstalledUICulture.LCID.ToString());
             }
             else
             {
                 logCfg.AppendLine(_resourceManager.GetString("N10006") + Environment.NewLine + @"Organisation: " + _organisation + @" - Server: " + _regServerUrl);
             }
-            WriteLog(logCfg?.ToString() + sbx.ToString(), Color.Black);
+            WriteLog(logCfg.ToString(), Color.Black);
 		}
 
 		//delegate - Log-Textbox schreiben
@@ -1061,7 +1060,7 @@ namespace CrmTapiNotifier
         #endregion log
 
 		#region Form-Events
-		private void Form1FormClosing(object Sender, FormClosingEventArgs e)
+		private void FormConfigFormClosing(object Sender, FormClosingEventArgs e)
 		{
 		    if (_systemShutdown)
 		    {
@@ -1084,7 +1083,7 @@ namespace CrmTapiNotifier
 			}
 		}
 
-		private void Form1Shown(object Sender, EventArgs e)
+		private void FormConfigShown(object Sender, EventArgs e)
 		{
 			this.AcceptButton = btn_speichern;
 			this.CancelButton = btn_Cancel;
@@ -1237,7 +1236,7 @@ namespace CrmTapiNotifier
 				WriteLog(e.Message, e.Color);
 		}
 
-		private void BtnOkClick(object sender, EventArgs e)
+		private void BtnCancelClick(object sender, EventArgs e)
 		{
 			this.Hide();
 		}
@@ -1324,7 +1323,7 @@ namespace CrmTapiNotifier
 			resources.ApplyResources(this.btn_Cancel, "btn_Cancel");
 			this.btn_Cancel.Name = "btn_Cancel";
 			this.btn_Cancel.UseVisualStyleBackColor = true;
-			this.btn_Cancel.Click += BtnOkClick;
+			this.btn_Cancel.Click += BtnCancelClick;
 			// 
 			// lbl_error
 			// 
@@ -1354,8 +1353,8 @@ namespace CrmTapiNotifier
 			this.MinimizeBox = false;
 			this.Name = "FormConfig";
 			this.WindowState = FormWindowState.Minimized;
-			this.FormClosing += Form1FormClosing;
-			this.Shown += Form1Shown;
+			this.FormClosing += FormConfigFormClosing;
+			this.Shown += FormConfigShown;
 			this.groupBox1.ResumeLayout(false);
 			this.ResumeLayout(false);
 			this.PerformLayout();
