@@ -109,7 +109,6 @@ namespace TapiOutlook2016
             _allowTip = true;
 
             StringBuilder statisticMsg = new StringBuilder();
-            StringBuilder panelsMsg = new StringBuilder();
 
             if (_readRegistrySuccess)
             {
@@ -148,7 +147,7 @@ namespace TapiOutlook2016
                 richTextBoxLog.ReadOnly = true;
                 richTextBoxLog.Dock = DockStyle.Fill;
                 richTextBoxLog.Name = "TapiOutlookLog";
-                richTextBoxLog.Text = richTextBoxLog.Text + statisticMsg.ToString() + panelsMsg.ToString();
+                richTextBoxLog.Text = richTextBoxLog.Text + statisticMsg.ToString();
                 _formLog.Height = 611;
                 _formLog.Width = 1012;
                 _formLog.StartPosition = FormStartPosition.CenterScreen;
@@ -352,12 +351,10 @@ namespace TapiOutlook2016
 
             try
             {
-                string temp = regKey.GetValue("CRM_Client_Version").ToString();
-                _crm_client_version = new Version(temp);
+                _crm_client_version = new Version(regKey.GetValue("CRM_Client_Version").ToString());
                 WebAppUrl = new Uri(regKey.GetValue("WebAppURL").ToString().TrimEnd('/'));
                 _userId = new Guid(regKey.GetValue("UserId").ToString());
-                string tempOrgname = regKey.GetValue("ClientAuthOrganizationName").ToString();
-                _orgname = tempOrgname;
+                _orgname = regKey.GetValue("ClientAuthOrganizationName").ToString();
                 _serverUrl = regKey.GetValue("ServerUrl").ToString();
                 if (_serverUrl.EndsWith(".svc"))
                 {
@@ -441,13 +438,12 @@ namespace TapiOutlook2016
                             return;
                         }
 
-                        string temp;
-                        temp = DateTime.Now.ToLocalTime().ToString(dateFormat) + Environment.NewLine + text;
+                        string msg = DateTime.Now.ToLocalTime().ToString(dateFormat) + Environment.NewLine + text;
 
                         richTextBox.SelectionStart = richTextBox.TextLength;
                         richTextBox.SelectionLength = 0;
                         richTextBox.SelectionColor = color;
-                        richTextBox.AppendText(temp);
+                        richTextBox.AppendText(msg);
                         richTextBox.SelectionColor = richTextBox.ForeColor;
                     }
                 }
