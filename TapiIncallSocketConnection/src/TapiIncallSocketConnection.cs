@@ -1908,7 +1908,7 @@ namespace TapiIncallSocketConnection
             {
                 number = "";
             }
-            if (!(typecode == "1") && !(typecode == "2") && !(typecode == "4") && !(typecode == "8"))
+            if (typecode != "1" && typecode != "2" && typecode != "4" && typecode != "8")
             {
                 typecode = null;
             }
